@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.Json;
+
+namespace LinkedElementSelector
+{
+    /// <summary>
+    /// Stores presets and settings as JSON under the roaming application data folder.
+    /// </summary>
+    internal static class PresetStore
+    {
+        private static string Folder
+        {
+            get
+            {
+                return Path.Combine(Environment.GetFolderPath(
+                    Environment.SpecialFolder.ApplicationData), "LinkedElementSelector");
+            }
+        }
+
+        private static string PresetFile { get { return Path.Combine(Folder, "presets.json"); } }
+        private static string SettingsFile { get { return Path.Combine(Folder, "settings.json"); } }
+
+        /// <summary>
+        /// Null options mean default JsonSerializer settings, so names must match the properties
+        /// exactly.
+        /// </summary>
+        private static T Deserialize<T>(string path)
+        {
+            using (FileStream stream = File.OpenRead(path))
+            {
+                return JsonSerializer.Deserialize<T>(stream, (JsonSerializerOptions)null);
+            }
+        }
+
+        private static void Serialize<T>(string path, T value)
+        {
+            // The folder may not exist on first save.
+            Directory.CreateDirectory(Folder);
+            // File.Create truncates, so an existing file is fully replaced.
+            using (FileStream stream = File.Create(path))
+            {
+                JsonSerializer.Serialize<T>(stream, value, (JsonSerializerOptions)null);
+            }
+        }
+
+        public static List<Preset> LoadPresets()
+        {
+            try
+            {
+                if (!File.Exists(PresetFile)) return new List<Preset>();
+                // A file holding JSON null yields null, which is mapped to an empty list.
+                return Deserialize<List<Preset>>(PresetFile) ?? new List<Preset>();
+            }
+            catch { return new List<Preset>(); }
+        }
+
+        public static void SavePresets(List<Preset> presets)
+        {
+            // Save errors are swallowed, so a failed write leaves no sign to the caller.
+            try { Serialize(PresetFile, presets); } catch { }
+        }
+
+        public static PluginSettings LoadSettings()
+        {
+            try
+            {
+                if (!File.Exists(SettingsFile)) return new PluginSettings();
+                // A missing, null or broken settings file falls back to defaults.
+                return Deserialize<PluginSettings>(SettingsFile) ?? new PluginSettings();
+            }
+            catch { return new PluginSettings(); }
+        }
+
+        public static void SaveSettings(PluginSettings settings)
+        {
+            try { Serialize(SettingsFile, settings); } catch { }
+        }
+    }
+}
