@@ -11,7 +11,13 @@ public class App : IExternalApplication
 {
     internal const string SupportedRevitVersion = "2027";
 
-    internal static SheetManagerWindow? Window { get; private set; }
+    // The window is held by a nested class, so App itself loads where WPF is missing (Mono);
+    // only the members that touch the window need WPF.
+    internal static SheetManagerWindow? Window
+    {
+        get => OpenWindow.Current;
+        private set => OpenWindow.Current = value;
+    }
 
     public Result OnStartup(UIControlledApplication application)
     {
@@ -54,6 +60,11 @@ public class App : IExternalApplication
 
         AppLogger.Info("MIDP Sheet Manager stopped.");
         return Result.Succeeded;
+    }
+
+    private static class OpenWindow
+    {
+        internal static SheetManagerWindow? Current;
     }
 
     internal static void ShowWindow(UIApplication? application)

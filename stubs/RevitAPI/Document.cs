@@ -1,0 +1,208 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.Document and transactions): written from the
+// add-ins' calls. A document holds its elements in memory; every change made through the API is
+// logged in the open transaction so that a roll-back undoes it, and a change with no transaction
+// open throws, as in Revit.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.Exceptions;
+
+namespace Autodesk.Revit.DB
+{
+    public class Document
+    {
+        private readonly SortedDictionary<long, Element> _elements = new SortedDictionary<long, Element>();
+        private readonly Stack<List<Action>> _undoFrames = new Stack<List<Action>>();
+        private long _nextId = 1000;
+
+        public Document(Autodesk.Revit.ApplicationServices.Application application, string title, string pathName = "")
+        {
+            Application = application;
+            Title = title;
+            PathName = pathName;
+            ParameterBindings = new BindingMap(this);
+        }
+
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+        public string Title { get; }
+        public string PathName { get; }
+        public bool IsWorkshared { get; set; }
+        public bool IsReadOnly { get; set; }
+        public Settings Settings { get; } = new Settings();
+        public BindingMap ParameterBindings { get; }
+        public bool IsModifiable { get { return _undoFrames.Count > 0; } }
+
+        /// <summary>
+        /// Set through UIDocument.ActiveView.
+        /// </summary>
+        public View ActiveView { get; internal set; }
+
+        internal IEnumerable<Element> Elements { get { return _elements.Values; } }
+        internal int TransactionDepth { get { return _undoFrames.Count; } }
+
+        public Element GetElement(ElementId id)
+        {
+            if (id == null) return null;
+            return _elements.TryGetValue(id.Value, out var element) ? element : null;
+        }
+
+        /// <summary>
+        /// Builds the model: adds an element with the next id, outside the transaction rule (the
+        /// way a project file already holds its elements).
+        /// </summary>
+        public T Add<T>(T element) where T : Element
+        {
+            element.Attach(this, new ElementId(_nextId++));
+            _elements[element.Id.Value] = element;
+            return element;
+        }
+
+        public void Regenerate() { }
+
+        /// <summary>
+        /// An element created through the API: needs an open transaction, and a roll-back removes it.
+        /// </summary>
+        internal T Create<T>(T element) where T : Element
+        {
+            RecordChange(() => _elements.Remove(element.Id.Value));
+            return Add(element);
+        }
+
+        internal void RecordChange(Action undo)
+        {
+            if (_undoFrames.Count == 0)
+            {
+                throw new ModificationOutsideTransactionException("Attempt to modify the model outside of transaction.");
+            }
+            _undoFrames.Peek().Add(undo);
+        }
+
+        internal void OpenFrame()
+        {
+            if (IsReadOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is read-only.");
+            _undoFrames.Push(new List<Action>());
+        }
+
+        internal void CloseFrame(bool commit)
+        {
+            var frame = _undoFrames.Pop();
+            if (!commit)
+            {
+                for (var index = frame.Count - 1; index >= 0; index--) frame[index]();
+            }
+            else if (_undoFrames.Count > 0)
+            {
+                _undoFrames.Peek().AddRange(frame);
+            }
+        }
+    }
+
+    public enum TransactionStatus
+    {
+        Uninitialized = 0,
+        Started = 1,
+        RolledBack = 2,
+        Committed = 3,
+        Error = 5,
+    }
+
+    public class Transaction : IDisposable
+    {
+        private readonly Document _document;
+        private int _depth;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+
+        public Transaction(Document document, string name)
+        {
+            _document = document;
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        public TransactionStatus Start()
+        {
+            if (_status == TransactionStatus.Started || _document.TransactionDepth > 0)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction is already open in this document.");
+            }
+            _document.OpenFrame();
+            _depth = _document.TransactionDepth;
+            return _status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit() { return End(true); }
+
+        public TransactionStatus RollBack() { return End(false); }
+
+        public TransactionStatus GetStatus() { return _status; }
+
+        public bool HasStarted() { return _status != TransactionStatus.Uninitialized; }
+
+        public bool HasEnded() { return _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack; }
+
+        private TransactionStatus End(bool commit)
+        {
+            if (_status != TransactionStatus.Started || _document.TransactionDepth != _depth)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction is not open, or a sub-transaction is still open.");
+            }
+            _document.CloseFrame(commit);
+            return _status = commit ? TransactionStatus.Committed : TransactionStatus.RolledBack;
+        }
+
+        public void Dispose()
+        {
+            if (_status == TransactionStatus.Started && _document.TransactionDepth == _depth) RollBack();
+        }
+    }
+
+    /// <summary>
+    /// Groups changes inside an open transaction; rolling it back undoes only its own changes.
+    /// </summary>
+    public class SubTransaction : IDisposable
+    {
+        private readonly Document _document;
+        private int _depth;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+
+        public SubTransaction(Document document) { _document = document; }
+
+        public TransactionStatus Start()
+        {
+            if (_document.TransactionDepth == 0)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("A sub-transaction needs an open transaction.");
+            }
+            _document.OpenFrame();
+            _depth = _document.TransactionDepth;
+            return _status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit() { return End(true); }
+
+        public TransactionStatus RollBack() { return End(false); }
+
+        public TransactionStatus GetStatus() { return _status; }
+
+        private TransactionStatus End(bool commit)
+        {
+            if (_status != TransactionStatus.Started || _document.TransactionDepth != _depth)
+            {
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The sub-transaction is not open.");
+            }
+            _document.CloseFrame(commit);
+            return _status = commit ? TransactionStatus.Committed : TransactionStatus.RolledBack;
+        }
+
+        public void Dispose()
+        {
+            if (_status == TransactionStatus.Started && _document.TransactionDepth == _depth) RollBack();
+        }
+    }
+
+    public class ElementSet
+    {
+        public bool IsEmpty { get { return true; } }
+    }
+}

@@ -1,0 +1,261 @@
+// Stand-in for Revit's API (shared parameter files, definitions and project parameter bindings):
+// written from the add-ins' calls. A shared parameter file is kept as text: "*Group" lines and
+// "PARAM<tab>name<tab>group<tab>spec<tab>guid<tab>description" lines; "#" lines are comments.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class ForgeTypeId
+    {
+        public ForgeTypeId(string typeId) { TypeId = typeId; }
+
+        public string TypeId { get; }
+
+        public override bool Equals(object obj) { return obj is ForgeTypeId other && other.TypeId == TypeId; }
+        public override int GetHashCode() { return (TypeId ?? string.Empty).GetHashCode(); }
+    }
+
+    public static class SpecTypeId
+    {
+        public static class String
+        {
+            public static ForgeTypeId Text { get; } = new ForgeTypeId("spec:string.text");
+        }
+    }
+
+    public static class GroupTypeId
+    {
+        public static ForgeTypeId IdentityData { get; } = new ForgeTypeId("group:identityData");
+    }
+
+    public class ExternalDefinitionCreationOptions
+    {
+        public ExternalDefinitionCreationOptions(string name, ForgeTypeId dataType)
+        {
+            Name = name;
+            DataType = dataType;
+        }
+
+        public string Name { get; }
+        public ForgeTypeId DataType { get; }
+        public string Description { get; set; } = string.Empty;
+        public bool UserModifiable { get; set; } = true;
+        public bool Visible { get; set; } = true;
+        public bool HideWhenNoValue { get; set; }
+    }
+
+    public class ExternalDefinition : Definition
+    {
+        internal ExternalDefinition(string name, DefinitionGroup group, Guid guid, string description) : base(name)
+        {
+            OwnerGroup = group;
+            GUID = guid;
+            Description = description;
+        }
+
+        public DefinitionGroup OwnerGroup { get; }
+        public Guid GUID { get; }
+        public string Description { get; }
+    }
+
+    public class DefinitionFile : IDisposable
+    {
+        private DefinitionFile(string filename)
+        {
+            Filename = filename;
+            Groups = new DefinitionGroups(this);
+        }
+
+        public string Filename { get; }
+        public DefinitionGroups Groups { get; }
+
+        /// <summary>
+        /// Null when the file is missing or holds a line of another form.
+        /// </summary>
+        internal static DefinitionFile Open(string path)
+        {
+            if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
+            var file = new DefinitionFile(path);
+            foreach (var line in File.ReadAllLines(path))
+            {
+                if (line.Trim().Length == 0 || line.StartsWith("#")) continue;
+                if (line.StartsWith("*"))
+                {
+                    file.Groups.Items.Add(new DefinitionGroup(file, line.Substring(1)));
+                    continue;
+                }
+                var fields = line.Split('\t');
+                var group = fields.Length == 6 && fields[0] == "PARAM" ? file.Groups.get_Item(fields[2]) : null;
+                if (group == null || !Guid.TryParse(fields[4], out var guid)) return null;
+                group.Definitions.Items.Add(new ExternalDefinition(fields[1], group, guid, fields[5]));
+            }
+            return file;
+        }
+
+        internal void Append(string line) { File.AppendAllText(Filename, Environment.NewLine + line + Environment.NewLine); }
+
+        public void Dispose() { }
+    }
+
+    public class DefinitionGroups : IEnumerable<DefinitionGroup>
+    {
+        private readonly DefinitionFile _file;
+
+        internal DefinitionGroups(DefinitionFile file) { _file = file; }
+
+        internal List<DefinitionGroup> Items { get; } = new List<DefinitionGroup>();
+
+        public DefinitionGroup get_Item(string name)
+        {
+            return Items.FirstOrDefault(group => string.Equals(group.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public DefinitionGroup Create(string name)
+        {
+            if (get_Item(name) != null) throw new Autodesk.Revit.Exceptions.ArgumentException("The group \"" + name + "\" already exists.");
+            var group = new DefinitionGroup(_file, name);
+            _file.Append("*" + name);
+            Items.Add(group);
+            return group;
+        }
+
+        public IEnumerator<DefinitionGroup> GetEnumerator() { return Items.GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class DefinitionGroup
+    {
+        internal DefinitionGroup(DefinitionFile file, string name)
+        {
+            Name = name;
+            Definitions = new Definitions(file, this);
+        }
+
+        public string Name { get; }
+        public Definitions Definitions { get; }
+    }
+
+    public class Definitions : IEnumerable<Definition>
+    {
+        private readonly DefinitionFile _file;
+        private readonly DefinitionGroup _group;
+
+        internal Definitions(DefinitionFile file, DefinitionGroup group)
+        {
+            _file = file;
+            _group = group;
+        }
+
+        internal List<Definition> Items { get; } = new List<Definition>();
+
+        public int Size { get { return Items.Count; } }
+
+        public Definition get_Item(string name)
+        {
+            return Items.FirstOrDefault(definition => string.Equals(definition.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// A name may be used once in the whole file.
+        /// </summary>
+        public Definition Create(ExternalDefinitionCreationOptions options)
+        {
+            if (_file.Groups.Any(group => group.Definitions.get_Item(options.Name) != null))
+            {
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter \"" + options.Name + "\" already exists in the file.");
+            }
+            var definition = new ExternalDefinition(options.Name, _group, Guid.NewGuid(), options.Description);
+            _file.Append(string.Join("\t", "PARAM", options.Name, _group.Name, options.DataType.TypeId, definition.GUID.ToString(), options.Description));
+            Items.Add(definition);
+            return definition;
+        }
+
+        public IEnumerator<Definition> GetEnumerator() { return Items.GetEnumerator(); }
+
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public abstract class Binding
+    {
+    }
+
+    public abstract class ElementBinding : Binding
+    {
+        protected ElementBinding(CategorySet categories) { Categories = categories ?? new CategorySet(); }
+
+        public CategorySet Categories { get; set; }
+    }
+
+    public class InstanceBinding : ElementBinding
+    {
+        public InstanceBinding(CategorySet categories) : base(categories) { }
+    }
+
+    public class TypeBinding : ElementBinding
+    {
+        public TypeBinding(CategorySet categories) : base(categories) { }
+    }
+
+    /// <summary>
+    /// The document's project parameters, keyed by definition name.
+    /// </summary>
+    public class BindingMap
+    {
+        private readonly Document _document;
+        private readonly List<KeyValuePair<Definition, ElementBinding>> _entries = new List<KeyValuePair<Definition, ElementBinding>>();
+
+        internal BindingMap(Document document) { _document = document; }
+
+        public int Size { get { return _entries.Count; } }
+
+        public Binding this[Definition key] { get { return FindByName(key?.Name); } }
+
+        public bool Contains(Definition key) { return FindByName(key?.Name) != null; }
+
+        public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId)
+        {
+            if (Contains(key) || !(item is ElementBinding binding)) return false;
+            var entry = new KeyValuePair<Definition, ElementBinding>(key, binding);
+            _document.RecordChange(() => _entries.Remove(entry));
+            _entries.Add(entry);
+            return true;
+        }
+
+        public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId)
+        {
+            var index = _entries.FindIndex(entry => string.Equals(entry.Key.Name, key?.Name, StringComparison.OrdinalIgnoreCase));
+            if (index < 0 || !(item is ElementBinding binding)) return false;
+            var previous = _entries[index];
+            _document.RecordChange(() => _entries[index] = previous);
+            _entries[index] = new KeyValuePair<Definition, ElementBinding>(previous.Key, binding);
+            return true;
+        }
+
+        public DefinitionBindingMapIterator ForwardIterator() { return new DefinitionBindingMapIterator(_entries.ToList()); }
+
+        internal ElementBinding FindByName(string name)
+        {
+            return _entries.FirstOrDefault(entry => string.Equals(entry.Key.Name, name, StringComparison.OrdinalIgnoreCase)).Value;
+        }
+    }
+
+    public class DefinitionBindingMapIterator
+    {
+        private readonly List<KeyValuePair<Definition, ElementBinding>> _entries;
+        private int _index = -1;
+
+        internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, ElementBinding>> entries) { _entries = entries; }
+
+        public Definition Key { get { return _entries[_index].Key; } }
+        public Binding Current { get { return _entries[_index].Value; } }
+
+        public bool MoveNext() { return ++_index < _entries.Count; }
+
+        public void Reset() { _index = -1; }
+    }
+}
