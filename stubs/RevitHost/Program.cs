@@ -15,6 +15,13 @@ namespace RevitHost
 {
     internal static class Program
     {
+        private static System.Windows.Forms.Form MainWindow;
+
+        private static bool AddinWindowsOpen()
+        {
+            return System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Any(form => form != MainWindow && form.Visible);
+        }
+
         [STAThread]
         private static int Main(string[] args)
         {
@@ -61,10 +68,13 @@ namespace RevitHost
                     }
                 }
 
+                // Revit's main window, which owns the add-in's windows; it is never shown.
+                MainWindow = new System.Windows.Forms.Form { Text = "Revit", ShowInTaskbar = false };
+                model.UIApplication.MainWindowHandle = MainWindow.Handle;
                 var command = (IExternalCommand)Activator.CreateInstance(assembly.GetType(commandClass, true));
                 Click(command, model);
                 ExternalEvent.RunPending(model.UIApplication);
-                if (System.Windows.Forms.Application.OpenForms.Count > 0)
+                if (AddinWindowsOpen())
                 {
                     RunIdleLoop(command, model);
                 }
@@ -102,7 +112,7 @@ namespace RevitHost
             {
                 ExternalEvent.RunPending(model.UIApplication);
                 if (Interlocked.Exchange(ref clicks, 0) > 0) Click(command, model);
-                if (System.Windows.Forms.Application.OpenForms.Count == 0) System.Windows.Forms.Application.ExitThread();
+                if (!AddinWindowsOpen()) System.Windows.Forms.Application.ExitThread();
             };
             timer.Start();
             System.Windows.Forms.Application.Run();
