@@ -38,6 +38,7 @@ namespace LinkedElementSelector
         internal readonly ComboBox PresetNames = new ComboBox { DropDownStyle = ComboBoxStyle.DropDown };
         internal readonly CheckBox Remember = new CheckBox { Text = "Remember the last filter", AutoSize = true };
         internal readonly ListView ManualList = NewList("Source", "Category", "Family", "Type", "Level", "Mark");
+        internal readonly TabControl Tabs = new TabControl { Dock = DockStyle.Fill };
         internal readonly Label Status = new Label { Dock = DockStyle.Bottom, Height = 40, Padding = new Padding(8, 4, 8, 4) };
 
         internal readonly Button RefreshButton = new Button { Text = "Refresh" };
@@ -166,10 +167,9 @@ namespace LinkedElementSelector
             manual.Controls.Add(manualTop);
             manual.Controls.Add(ButtonRow(null, SelectManualButton, ZoomManualButton, BoxManualButton));
 
-            TabControl tabs = new TabControl { Dock = DockStyle.Fill };
-            tabs.TabPages.Add(filter);
-            tabs.TabPages.Add(manual);
-            Controls.Add(tabs);
+            Tabs.TabPages.Add(filter);
+            Tabs.TabPages.Add(manual);
+            Controls.Add(Tabs);
             Controls.Add(header);
             Controls.Add(Status);
             ResumeLayout(false);
