@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB
     {
         private const string ProhibitedCharacters = "\\:{}[]|;<>?`~";
 
-        protected View(ViewType viewType, string name) : base(BuiltInCategory.OST_Views, name)
+        protected View(ViewType viewType, string name, BuiltInCategory category = BuiltInCategory.OST_Views) : base(category, name)
         {
             ViewType = viewType;
         }
@@ -113,7 +113,7 @@ namespace Autodesk.Revit.DB
     {
         private string _sheetNumber;
 
-        public ViewSheet(string sheetNumber, string name) : base(ViewType.DrawingSheet, name)
+        public ViewSheet(string sheetNumber, string name) : base(ViewType.DrawingSheet, name, BuiltInCategory.OST_Sheets)
         {
             _sheetNumber = sheetNumber;
         }
