@@ -106,25 +106,33 @@ namespace Autodesk.Revit.DB
         Error = 5,
     }
 
-    public class Transaction : IDisposable
+    /// <summary>
+    /// A level of the document's undo log, opened by Start and closed by Commit or RollBack; one
+    /// still open when disposed is rolled back.
+    /// </summary>
+    public abstract class UndoScope : IDisposable
     {
         private readonly Document _document;
+        private readonly bool _nested;
         private int _depth;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
-        public Transaction(Document document, string name)
+        internal UndoScope(Document document, bool nested)
         {
             _document = document;
-            Name = name;
+            _nested = nested;
         }
 
-        public string Name { get; }
-
+        /// <summary>
+        /// A transaction needs none open; a sub-transaction needs one.
+        /// </summary>
         public TransactionStatus Start()
         {
-            if (_status == TransactionStatus.Started || _document.TransactionDepth > 0)
+            if (_status == TransactionStatus.Started || (_document.TransactionDepth > 0) != _nested)
             {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("A transaction is already open in this document.");
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException(_nested
+                    ? "A sub-transaction needs an open transaction."
+                    : "A transaction is already open in this document.");
             }
             _document.OpenFrame();
             _depth = _document.TransactionDepth;
@@ -145,7 +153,7 @@ namespace Autodesk.Revit.DB
         {
             if (_status != TransactionStatus.Started || _document.TransactionDepth != _depth)
             {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction is not open, or a sub-transaction is still open.");
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("It is not open, or a sub-transaction inside it still is.");
             }
             _document.CloseFrame(commit);
             return _status = commit ? TransactionStatus.Committed : TransactionStatus.RolledBack;
@@ -157,48 +165,19 @@ namespace Autodesk.Revit.DB
         }
     }
 
+    public class Transaction : UndoScope
+    {
+        public Transaction(Document document, string name) : base(document, false) { Name = name; }
+
+        public string Name { get; }
+    }
+
     /// <summary>
     /// Groups changes inside an open transaction; rolling it back undoes only its own changes.
     /// </summary>
-    public class SubTransaction : IDisposable
+    public class SubTransaction : UndoScope
     {
-        private readonly Document _document;
-        private int _depth;
-        private TransactionStatus _status = TransactionStatus.Uninitialized;
-
-        public SubTransaction(Document document) { _document = document; }
-
-        public TransactionStatus Start()
-        {
-            if (_document.TransactionDepth == 0)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("A sub-transaction needs an open transaction.");
-            }
-            _document.OpenFrame();
-            _depth = _document.TransactionDepth;
-            return _status = TransactionStatus.Started;
-        }
-
-        public TransactionStatus Commit() { return End(true); }
-
-        public TransactionStatus RollBack() { return End(false); }
-
-        public TransactionStatus GetStatus() { return _status; }
-
-        private TransactionStatus End(bool commit)
-        {
-            if (_status != TransactionStatus.Started || _document.TransactionDepth != _depth)
-            {
-                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The sub-transaction is not open.");
-            }
-            _document.CloseFrame(commit);
-            return _status = commit ? TransactionStatus.Committed : TransactionStatus.RolledBack;
-        }
-
-        public void Dispose()
-        {
-            if (_status == TransactionStatus.Started && _document.TransactionDepth == _depth) RollBack();
-        }
+        public SubTransaction(Document document) : base(document, true) { }
     }
 
     public class ElementSet
