@@ -24,6 +24,8 @@ namespace MaterialTagList.Tests
 
         public MaterialTagListTests()
         {
+            // As App.OnStartup does before any window: finds the loader beside the add-in, once.
+            WebView2Native.EnsureLoaded();
             _model.UIApplication.MainWindowHandle = _revitWindow.Handle;
         }
 
