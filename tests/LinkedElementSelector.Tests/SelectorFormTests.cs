@@ -124,6 +124,18 @@ namespace LinkedElementSelector.Tests
         }
 
         [Fact]
+        public void AFailingRevitCallIsShownInTheStatusLine()
+        {
+            var form = Open();
+            _model.UIApplication.ActiveUIDocument = null;
+
+            form.RefreshButton.PerformClick();
+            Idle();
+
+            Assert.Equal("No active Revit document is open.", form.Status.Text);
+        }
+
+        [Fact]
         public void ManualPicksAreListedOnceAndCanBeRemoved()
         {
             var form = Open();
