@@ -104,8 +104,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Category> _categories =
             Table.Select(row => new Category(row.Item1, row.Item2, row.Item3, row.Item4)).ToList();
 
-        public int Size { get { return _categories.Count; } }
-
         /// <summary>
         /// Null for a value that names no category, as for BuiltInCategory.INVALID.
         /// </summary>
@@ -120,8 +118,6 @@ namespace Autodesk.Revit.DB
     public class CategorySet : IEnumerable
     {
         private readonly List<Category> _items = new List<Category>();
-
-        public int Size { get { return _items.Count; } }
 
         public bool Insert(Category category)
         {

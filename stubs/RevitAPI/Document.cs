@@ -145,10 +145,6 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus GetStatus() { return _status; }
 
-        public bool HasStarted() { return _status != TransactionStatus.Uninitialized; }
-
-        public bool HasEnded() { return _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack; }
-
         private TransactionStatus End(bool commit)
         {
             if (_status != TransactionStatus.Started || _document.TransactionDepth != _depth)
@@ -182,6 +178,5 @@ namespace Autodesk.Revit.DB
 
     public class ElementSet
     {
-        public bool IsEmpty { get { return true; } }
     }
 }

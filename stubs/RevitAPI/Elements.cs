@@ -14,14 +14,6 @@ namespace Autodesk.Revit.DB
         SYMBOL_NAME_PARAM = -1002002,
         SYMBOL_FAMILY_NAME_PARAM = -1002003,
         LEVEL_PARAM = -1001352,
-        SHEET_NUMBER = -1007401,
-        SHEET_NAME = -1007400,
-    }
-
-    public enum StorageType
-    {
-        None = 0,
-        String = 3,
     }
 
     public class Element
@@ -138,9 +130,6 @@ namespace Autodesk.Revit.DB
 
         public Element Element { get; }
         public Definition Definition { get; }
-        public StorageType StorageType { get { return StorageType.String; } }
-        public bool IsReadOnly { get { return false; } }
-        public bool HasValue { get { return !string.IsNullOrEmpty(_value); } }
 
         public string AsString() { return _value; }
 

@@ -55,10 +55,6 @@ namespace Autodesk.Revit.DB
 
         public IList<Element> ToElements() { return _elements.ToList(); }
 
-        public ICollection<ElementId> ToElementIds() { return _elements.Select(element => element.Id).ToList(); }
-
-        public Element FirstElement() { return _elements.FirstOrDefault(); }
-
         public IEnumerator<Element> GetEnumerator() { return _elements.ToList().GetEnumerator(); }
 
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }

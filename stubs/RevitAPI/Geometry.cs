@@ -36,7 +36,6 @@ namespace Autodesk.Revit.DB
         public double Y { get; }
         public double Z { get; }
 
-        public override string ToString() { return "(" + X + ", " + Y + ", " + Z + ")"; }
     }
 
     /// <summary>
@@ -71,6 +70,5 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 }

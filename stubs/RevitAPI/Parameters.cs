@@ -50,16 +50,12 @@ namespace Autodesk.Revit.DB
 
     public class ExternalDefinition : Definition
     {
-        internal ExternalDefinition(string name, DefinitionGroup group, Guid guid, string description) : base(name)
+        internal ExternalDefinition(string name, Guid guid) : base(name)
         {
-            OwnerGroup = group;
             GUID = guid;
-            Description = description;
         }
 
-        public DefinitionGroup OwnerGroup { get; }
         public Guid GUID { get; }
-        public string Description { get; }
     }
 
     public class DefinitionFile : IDisposable
@@ -91,7 +87,7 @@ namespace Autodesk.Revit.DB
                 var fields = line.Split('\t');
                 var group = fields.Length == 6 && fields[0] == "PARAM" ? file.Groups.get_Item(fields[2]) : null;
                 if (group == null || !Guid.TryParse(fields[4], out var guid)) return null;
-                group.Definitions.Items.Add(new ExternalDefinition(fields[1], group, guid, fields[5]));
+                group.Definitions.Items.Add(new ExternalDefinition(fields[1], guid));
             }
             return file;
         }
@@ -153,8 +149,6 @@ namespace Autodesk.Revit.DB
 
         internal List<Definition> Items { get; } = new List<Definition>();
 
-        public int Size { get { return Items.Count; } }
-
         public Definition get_Item(string name)
         {
             return Items.FirstOrDefault(definition => string.Equals(definition.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -169,7 +163,7 @@ namespace Autodesk.Revit.DB
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter \"" + options.Name + "\" already exists in the file.");
             }
-            var definition = new ExternalDefinition(options.Name, _group, Guid.NewGuid(), options.Description);
+            var definition = new ExternalDefinition(options.Name, Guid.NewGuid());
             _file.Append(string.Join("\t", "PARAM", options.Name, _group.Name, options.DataType.TypeId, definition.GUID.ToString(), options.Description));
             Items.Add(definition);
             return definition;
@@ -211,8 +205,6 @@ namespace Autodesk.Revit.DB
 
         internal BindingMap(Document document) { _document = document; }
 
-        public int Size { get { return _entries.Count; } }
-
         public Binding this[Definition key] { get { return FindByName(key?.Name); } }
 
         public bool Contains(Definition key) { return FindByName(key?.Name) != null; }
@@ -252,10 +244,7 @@ namespace Autodesk.Revit.DB
         internal DefinitionBindingMapIterator(List<KeyValuePair<Definition, ElementBinding>> entries) { _entries = entries; }
 
         public Definition Key { get { return _entries[_index].Key; } }
-        public Binding Current { get { return _entries[_index].Value; } }
 
         public bool MoveNext() { return ++_index < _entries.Count; }
-
-        public void Reset() { _index = -1; }
     }
 }

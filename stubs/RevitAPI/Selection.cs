@@ -41,11 +41,10 @@ namespace Autodesk.Revit.UI.Selection
 
     public class Selection
     {
-        private readonly Document _document;
         private List<Reference> _references = new List<Reference>();
         private readonly Queue<Reference> _queuedPicks = new Queue<Reference>();
 
-        internal Selection(Document document) { _document = document; }
+        internal Selection() { }
 
         public IList<Reference> GetReferences() { return _references.ToList(); }
 
@@ -57,11 +56,6 @@ namespace Autodesk.Revit.UI.Selection
         public ICollection<ElementId> GetElementIds()
         {
             return _references.Where(reference => reference.LinkedElementId == ElementId.InvalidElementId).Select(reference => reference.ElementId).ToList();
-        }
-
-        public void SetElementIds(ICollection<ElementId> elementIds)
-        {
-            _references = elementIds.Select(id => new Reference(_document.GetElement(id))).ToList();
         }
 
         /// <summary>

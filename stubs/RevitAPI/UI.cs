@@ -55,7 +55,7 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document)
         {
             Document = document;
-            Selection = new Autodesk.Revit.UI.Selection.Selection(document);
+            Selection = new Autodesk.Revit.UI.Selection.Selection();
         }
 
         public Document Document { get; }
@@ -292,8 +292,6 @@ namespace Autodesk.Revit.UI
         private bool _disposed;
 
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
-
-        public bool IsPending { get { lock (Raised) return Raised.Contains(this); } }
 
         public static ExternalEvent Create(IExternalEventHandler handler)
         {

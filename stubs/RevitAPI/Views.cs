@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
         FloorPlan = 1,
         ThreeD = 4,
         DrawingSheet = 6,
-        Section = 117,
     }
 
     public enum ViewFamily
@@ -18,8 +17,6 @@ namespace Autodesk.Revit.DB
         Invalid = 0,
         ThreeDimensional = 102,
         FloorPlan = 109,
-        Section = 113,
-        Sheet = 119,
     }
 
     public class View : Element
