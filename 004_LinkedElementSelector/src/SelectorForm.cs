@@ -18,7 +18,7 @@ namespace LinkedElementSelector
 
         private readonly RevitBridge _bridge;
         private readonly PluginSettings _settings;
-        private List<Preset> _presets;
+        private readonly List<Preset> _presets;
         private List<EntryData> _entries = new List<EntryData>();
         private readonly List<ManualPickData> _manualPicks = new List<ManualPickData>();
         /// <summary>
@@ -74,18 +74,19 @@ namespace LinkedElementSelector
             Types.ItemCheck += delegate { if (!_filling) BeginInvoke(new Action(ShowMatches)); };
             RefreshButton.Click += delegate { LoadSources(); };
             PickButton.Click += delegate { PickFilter(); };
-            SelectButton.Click += delegate { Post(app => RevitOps.Select(app, CurrentSource, MatchIds(), AddMode.Checked), ShowResult); };
-            ZoomButton.Click += delegate { Post(app => RevitOps.Zoom(app, CurrentSource, MatchIds()), ShowBox); };
-            BoxButton.Click += delegate { Post(app => RevitOps.CreateSelectionBox(app, CurrentSource, MatchIds()), ShowBox); };
+            // What a button acts on is read when it is clicked, not when Revit runs the request.
+            SelectButton.Click += delegate { LinkData? source = CurrentSource; IList<ElementId> ids = MatchIds(); bool add = AddMode.Checked; Post(app => RevitOps.Select(app, source, ids, add), ShowResult); };
+            ZoomButton.Click += delegate { LinkData? source = CurrentSource; IList<ElementId> ids = MatchIds(); Post(app => RevitOps.Zoom(app, source, ids), ShowBox); };
+            BoxButton.Click += delegate { LinkData? source = CurrentSource; IList<ElementId> ids = MatchIds(); Post(app => RevitOps.CreateSelectionBox(app, source, ids), ShowBox); };
             SaveButton.Click += delegate { SavePreset(); };
             ApplyButton.Click += delegate { ApplyPreset(); };
             DeleteButton.Click += delegate { DeletePreset(); };
             PickManualButton.Click += delegate { Post(RevitOps.PickManualElements, AddManualPicks); };
             RemoveButton.Click += delegate { RemoveManualPicks(); };
             ClearButton.Click += delegate { _manualPicks.Clear(); FillManualList(); };
-            SelectManualButton.Click += delegate { Post(app => RevitOps.SelectManual(app, _manualPicks.ToList(), AddMode.Checked), ShowResult); };
-            ZoomManualButton.Click += delegate { Post(app => RevitOps.ZoomManual(app, _manualPicks.ToList()), ShowBox); };
-            BoxManualButton.Click += delegate { Post(app => RevitOps.CreateSelectionBoxManual(app, _manualPicks.ToList()), ShowBox); };
+            SelectManualButton.Click += delegate { List<ManualPickData> picks = _manualPicks.ToList(); bool add = AddMode.Checked; Post(app => RevitOps.SelectManual(app, picks, add), ShowResult); };
+            ZoomManualButton.Click += delegate { List<ManualPickData> picks = _manualPicks.ToList(); Post(app => RevitOps.ZoomManual(app, picks), ShowBox); };
+            BoxManualButton.Click += delegate { List<ManualPickData> picks = _manualPicks.ToList(); Post(app => RevitOps.CreateSelectionBoxManual(app, picks), ShowBox); };
             FormClosing += delegate { SaveSettings(); };
             FormClosed += delegate { _bridge.Dispose(); };
 

@@ -103,7 +103,6 @@ namespace Autodesk.Revit.DB
         Started = 1,
         RolledBack = 2,
         Committed = 3,
-        Error = 5,
     }
 
     /// <summary>

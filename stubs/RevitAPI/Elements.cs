@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.Exceptions;
 
 namespace Autodesk.Revit.DB
 {
@@ -92,7 +91,7 @@ namespace Autodesk.Revit.DB
             var category = Category;
             if (binding == null || category == null || !binding.Categories.Contains(category)) return null;
             if ((binding is InstanceBinding) == (this is ElementType)) return null;
-            return _parameters[name] = new Parameter(this, name, string.Empty);
+            return _parameters[name] = new Parameter(this, string.Empty);
         }
 
         /// <summary>
@@ -100,7 +99,7 @@ namespace Autodesk.Revit.DB
         /// </summary>
         public Element AddParameter(string name, string value)
         {
-            _parameters[name] = new Parameter(this, name, value);
+            _parameters[name] = new Parameter(this, value);
             return this;
         }
     }
@@ -112,24 +111,16 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
     }
 
-    public class InternalDefinition : Definition
-    {
-        internal InternalDefinition(string name) : base(name) { }
-    }
-
     public class Parameter
     {
+        private readonly Element _element;
         private string _value;
 
-        internal Parameter(Element element, string name, string value)
+        internal Parameter(Element element, string value)
         {
-            Element = element;
-            Definition = new InternalDefinition(name);
+            _element = element;
             _value = value;
         }
-
-        public Element Element { get; }
-        public Definition Definition { get; }
 
         public string AsString() { return _value; }
 
@@ -138,7 +129,7 @@ namespace Autodesk.Revit.DB
         public bool Set(string value)
         {
             var previous = _value;
-            Element.Document?.RecordChange(() => _value = previous);
+            _element.Document?.RecordChange(() => _value = previous);
             _value = value;
             return true;
         }
@@ -217,12 +208,7 @@ namespace Autodesk.Revit.DB
 
     public class Level : Element
     {
-        public Level(string name, double elevation) : base(BuiltInCategory.OST_Levels, name)
-        {
-            Elevation = elevation;
-        }
-
-        public double Elevation { get; }
+        public Level(string name) : base(BuiltInCategory.OST_Levels, name) { }
     }
 
     /// <summary>

@@ -48,11 +48,6 @@ namespace Autodesk.Revit.DB
             return Narrow(element => !(element is ElementType));
         }
 
-        public FilteredElementCollector WhereElementIsElementType()
-        {
-            return Narrow(element => element is ElementType);
-        }
-
         public IList<Element> ToElements() { return _elements.ToList(); }
 
         public IEnumerator<Element> GetEnumerator() { return _elements.ToList().GetEnumerator(); }

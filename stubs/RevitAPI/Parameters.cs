@@ -14,9 +14,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId(string typeId) { TypeId = typeId; }
 
         public string TypeId { get; }
-
-        public override bool Equals(object obj) { return obj is ForgeTypeId other && other.TypeId == TypeId; }
-        public override int GetHashCode() { return (TypeId ?? string.Empty).GetHashCode(); }
     }
 
     public static class SpecTypeId
@@ -60,13 +57,14 @@ namespace Autodesk.Revit.DB
 
     public class DefinitionFile : IDisposable
     {
-        private DefinitionFile(string filename)
+        private readonly string _path;
+
+        private DefinitionFile(string path)
         {
-            Filename = filename;
+            _path = path;
             Groups = new DefinitionGroups(this);
         }
 
-        public string Filename { get; }
         public DefinitionGroups Groups { get; }
 
         /// <summary>
@@ -92,7 +90,7 @@ namespace Autodesk.Revit.DB
             return file;
         }
 
-        internal void Append(string line) { File.AppendAllText(Filename, Environment.NewLine + line + Environment.NewLine); }
+        internal void Append(string line) { File.AppendAllText(_path, Environment.NewLine + line + Environment.NewLine); }
 
         public void Dispose() { }
     }

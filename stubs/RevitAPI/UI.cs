@@ -95,12 +95,10 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         private readonly Dictionary<string, List<RibbonPanel>> _tabs = new Dictionary<string, List<RibbonPanel>>();
-        private const string AddInsTab = "Add-Ins";
 
         public UIControlledApplication(string versionNumber)
         {
             ControlledApplication = new Autodesk.Revit.ApplicationServices.ControlledApplication(versionNumber);
-            _tabs[AddInsTab] = new List<RibbonPanel>();
         }
 
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; }
@@ -115,8 +113,6 @@ namespace Autodesk.Revit.UI
             if (_tabs.ContainsKey(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab \"" + tabName + "\" already exists.");
             _tabs[tabName] = new List<RibbonPanel>();
         }
-
-        public RibbonPanel CreateRibbonPanel(string panelName) { return CreateRibbonPanel(AddInsTab, panelName); }
 
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
@@ -148,12 +144,10 @@ namespace Autodesk.Revit.UI
         {
             if (_items.Any(item => item.Name == itemData.Name)) throw new Autodesk.Revit.Exceptions.ArgumentException("The item \"" + itemData.Name + "\" already exists.");
             var button = itemData as PushButtonData;
-            RibbonItem created = button != null ? new PushButton(button.AssemblyName, button.ClassName) : new RibbonItem();
+            RibbonItem created = button != null ? new PushButton(button.ClassName) : new RibbonItem();
             created.Name = itemData.Name;
             created.ItemText = itemData.Text;
             created.ToolTip = itemData.ToolTip;
-            created.LongDescription = itemData.LongDescription;
-            if (itemData.ContextualHelp != null) created.SetContextualHelp(itemData.ContextualHelp);
             _items.Add(created);
             return created;
         }
@@ -168,7 +162,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; internal set; }
         public string ItemText { get; set; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
 
         public void SetContextualHelp(ContextualHelp contextualHelp) { _help = contextualHelp; }
 
@@ -177,13 +170,8 @@ namespace Autodesk.Revit.UI
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(string assemblyName, string className)
-        {
-            AssemblyName = assemblyName;
-            ClassName = className;
-        }
+        internal PushButton(string className) { ClassName = className; }
 
-        public string AssemblyName { get; }
         public string ClassName { get; }
     }
 
@@ -199,9 +187,6 @@ namespace Autodesk.Revit.UI
         public string Text { get; set; }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
-        internal ContextualHelp ContextualHelp { get; private set; }
-
-        public void SetContextualHelp(ContextualHelp contextualHelp) { ContextualHelp = contextualHelp; }
     }
 
     public abstract class ButtonData : RibbonItemData

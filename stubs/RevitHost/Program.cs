@@ -38,7 +38,7 @@ namespace RevitHost
             var ribbon = new UIControlledApplication(model.Application.VersionNumber);
 
             var applications = LoadableTypes(assembly)
-                .Where(type => Is<IExternalApplication>(type))
+                .Where(IsApplication)
                 .Select(type => (IExternalApplication)Activator.CreateInstance(type))
                 .ToList();
             foreach (var application in applications)
@@ -134,11 +134,11 @@ namespace RevitHost
             }
         }
 
-        private static bool Is<T>(Type type)
+        private static bool IsApplication(Type type)
         {
             try
             {
-                return typeof(T).IsAssignableFrom(type) && !type.IsAbstract;
+                return typeof(IExternalApplication).IsAssignableFrom(type) && !type.IsAbstract;
             }
             catch (TypeLoadException)
             {

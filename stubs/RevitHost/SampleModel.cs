@@ -31,8 +31,8 @@ namespace RevitHost
             var model = new SampleModel { Application = new Application(version) };
             var document = model.Document = new Document(model.Application, "Sample Project", @"C:\Projects\Sample Project.rvt");
 
-            var level1 = document.Add(new Level("Level 1", 0));
-            var level2 = document.Add(new Level("Level 2", 12));
+            var level1 = document.Add(new Level("Level 1"));
+            var level2 = document.Add(new Level("Level 2"));
             var generic = document.Add(new WallType("Basic Wall", "Generic - 200mm"));
             var brick = document.Add(new WallType("Basic Wall", "Exterior - Brick"));
             AddWall(document, generic, level1, "W-01", Box(0, 0, 0, 40, 1, 10));
@@ -48,7 +48,7 @@ namespace RevitHost
             AddInstance(document, wide, level2, "D-03", Box(5, 0, 12, 8, 1, 19));
 
             var link = model.LinkDocument = new Document(model.Application, "Structure", @"C:\Projects\Structure.rvt");
-            var linkLevel = link.Add(new Level("Level 1", 0));
+            var linkLevel = link.Add(new Level("Level 1"));
             var concrete = link.Add(new WallType("Basic Wall", "Concrete 300"));
             AddWall(link, concrete, linkLevel, "SW-01", Box(0, 0, 0, 20, 1, 10));
             var columnFamily = link.Add(new Family(BuiltInCategory.OST_StructuralColumns, "Concrete-Rectangular-Column"));
