@@ -144,6 +144,7 @@ namespace MIDP.SheetManager.Tests
 
             Assert.Equal((3, 0, 3, 0, 6), (result.CreatedCount, result.UpdatedCount, result.SkippedCount, result.FailedCount, result.DocumentSheetCount));
             Assert.True(result.ParameterCreated);
+            Assert.DoesNotContain(result.Warnings, warning => warning.StartsWith("Sheet Discipline parameter is missing"));
             Assert.Equal("Created 3, updated 0, skipped 3, failed 0. The model now has 6 sheets.", result.Message);
             Assert.Equal(("Foundations", "Structure"), (Sheet("S201").Name, Discipline(Sheet("S201"))));
             Assert.Equal("", Discipline(Sheet("501")));

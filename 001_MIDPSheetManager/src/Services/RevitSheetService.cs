@@ -91,7 +91,6 @@ namespace MIDP.SheetManager.Services
         {
             var preview = MidpImportService.BuildPreview(table, options, GetSnapshot(document));
             var result = new OperationResult();
-            result.Warnings.AddRange(preview.Warnings);
 
             var titleBlock = document.GetElement(new ElementId(titleBlockId)) as FamilySymbol;
             if (titleBlock is null)
@@ -115,6 +114,12 @@ namespace MIDP.SheetManager.Services
                         result.Warnings.Add(created.Message);
                     }
                 }
+
+                // The preview's warnings speak of the model before this run; once the parameter is
+                // created they are taken again, so none still says that it is missing.
+                result.Warnings.InsertRange(0, result.ParameterCreated
+                    ? MidpImportService.BuildPreview(table, options, GetSnapshot(document)).Warnings
+                    : preview.Warnings);
 
                 var canWriteDiscipline = options.WriteParams &&
                     ParameterService.GetSheetBindingKind(document, DisciplineParameterName) == ParameterBindingKind.Instance;
