@@ -1,6 +1,8 @@
 // Stand-in for Revit's API (shared parameter files, definitions and project parameter bindings):
-// written from the add-ins' calls. A shared parameter file is kept as text: "*Group" lines and
-// "PARAM<tab>name<tab>group<tab>spec<tab>guid<tab>description" lines; "#" lines are comments.
+// written from the add-ins' calls. A shared parameter file is kept as Revit's tab-separated text:
+// the "*META", "*GROUP" and "*PARAM" table heads, a "META<tab>2<tab>1" row, "GROUP<tab>id<tab>name"
+// rows and "PARAM<tab>guid<tab>name<tab>spec<tab>category<tab>group id<tab>..." rows; "#" lines
+// are comments.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -68,26 +70,39 @@ namespace Autodesk.Revit.DB
         public DefinitionGroups Groups { get; }
 
         /// <summary>
-        /// Null when the file is missing or holds a line of another form.
+        /// Null when the file is missing, lacks the META row or a table head, or holds a line of
+        /// another form.
         /// </summary>
         internal static DefinitionFile Open(string path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
             var file = new DefinitionFile(path);
+            var heads = new HashSet<string>();
+            var meta = false;
             foreach (var line in File.ReadAllLines(path))
             {
                 if (line.Trim().Length == 0 || line.StartsWith("#")) continue;
-                if (line.StartsWith("*"))
+                var fields = line.Split('\t');
+                if (fields[0] == "*META" || fields[0] == "*GROUP" || fields[0] == "*PARAM")
                 {
-                    file.Groups.Items.Add(new DefinitionGroup(file, line.Substring(1)));
+                    heads.Add(fields[0]);
                     continue;
                 }
-                var fields = line.Split('\t');
-                var group = fields.Length == 6 && fields[0] == "PARAM" ? file.Groups.get_Item(fields[2]) : null;
-                if (group == null || !Guid.TryParse(fields[4], out var guid)) return null;
-                group.Definitions.Items.Add(new ExternalDefinition(fields[1], guid));
+                if (fields[0] == "META" && heads.Contains("*META"))
+                {
+                    meta = true;
+                    continue;
+                }
+                if (fields.Length == 3 && fields[0] == "GROUP" && heads.Contains("*GROUP") && int.TryParse(fields[1], out var id))
+                {
+                    file.Groups.Items.Add(new DefinitionGroup(file, id, fields[2]));
+                    continue;
+                }
+                var group = fields.Length >= 6 && fields[0] == "PARAM" && heads.Contains("*PARAM") ? file.Groups.Items.FirstOrDefault(item => item.Id.ToString() == fields[5]) : null;
+                if (group == null || !Guid.TryParse(fields[1], out var guid)) return null;
+                group.Definitions.Items.Add(new ExternalDefinition(fields[2], guid));
             }
-            return file;
+            return meta && heads.Count == 3 ? file : null;
         }
 
         internal void Append(string line) { File.AppendAllText(_path, Environment.NewLine + line + Environment.NewLine); }
@@ -111,8 +126,8 @@ namespace Autodesk.Revit.DB
         public DefinitionGroup Create(string name)
         {
             if (get_Item(name) != null) throw new Autodesk.Revit.Exceptions.ArgumentException("The group \"" + name + "\" already exists.");
-            var group = new DefinitionGroup(_file, name);
-            _file.Append("*" + name);
+            var group = new DefinitionGroup(_file, Items.Select(item => item.Id).DefaultIfEmpty().Max() + 1, name);
+            _file.Append(string.Join("\t", "GROUP", group.Id.ToString(), name));
             Items.Add(group);
             return group;
         }
@@ -124,12 +139,14 @@ namespace Autodesk.Revit.DB
 
     public class DefinitionGroup
     {
-        internal DefinitionGroup(DefinitionFile file, string name)
+        internal DefinitionGroup(DefinitionFile file, int id, string name)
         {
+            Id = id;
             Name = name;
             Definitions = new Definitions(file, this);
         }
 
+        internal int Id { get; }
         public string Name { get; }
         public Definitions Definitions { get; }
     }
@@ -162,7 +179,8 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The parameter \"" + options.Name + "\" already exists in the file.");
             }
             var definition = new ExternalDefinition(options.Name, Guid.NewGuid());
-            _file.Append(string.Join("\t", "PARAM", options.Name, _group.Name, options.DataType.TypeId, definition.GUID.ToString(), options.Description));
+            _file.Append(string.Join("\t", "PARAM", definition.GUID.ToString(), options.Name, options.DataType.TypeId, "", _group.Id.ToString(),
+                options.Visible ? "1" : "0", options.Description, options.UserModifiable ? "1" : "0", options.HideWhenNoValue ? "1" : "0"));
             Items.Add(definition);
             return definition;
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using MIDP.SheetManager.Infrastructure;
 using MIDP.SheetManager.Models;
 using MIDP.SheetManager.Services;
 using RevitHost;
@@ -127,6 +128,15 @@ namespace MIDP.SheetManager.Tests
         }
 
         [Fact]
+        public void ARequestFromThePageKeepsTheDefaultsOfWhatItLeavesOut()
+        {
+            var request = Json.Deserialize<BridgeRequest>(Json.UnwrapString("{\"type\":\"preview\",\"requestId\":\"7\",\"numberColumn\":0}"));
+
+            Assert.Equal((0, -1, -1), (request.NumberColumn, request.NameColumn, request.DisciplineColumn));
+            Assert.True(request.SkipExisting && request.WriteParams && request.CreateParameter);
+        }
+
+        [Fact]
         public void PreviewSortsRowsIntoNewExistingDuplicateAndInvalid()
         {
             var preview = MidpImportService.BuildPreview(MidpTable(), Columns(), RevitSheetService.GetSnapshot(_model.Document));
@@ -171,7 +181,7 @@ namespace MIDP.SheetManager.Tests
         {
             var application = _model.Application;
             application.SharedParametersFilename = Path.Combine(Workbooks.Folder, Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllText(application.SharedParametersFilename, "# shared parameters\n");
+            File.WriteAllText(application.SharedParametersFilename, "*META\tVERSION\tMINVERSION\nMETA\t2\t1\n*GROUP\tID\tNAME\n*PARAM\tGUID\tNAME\n");
             var definition = application.OpenSharedParameterFile().Groups.Create("Other").Definitions.Create(new ExternalDefinitionCreationOptions("Sheet Discipline", SpecTypeId.String.Text));
             var sheets = application.Create.NewCategorySet();
             sheets.Insert(Category.GetCategory(_model.Document, BuiltInCategory.OST_Sheets));

@@ -33,7 +33,8 @@ namespace MIDP.SheetManager.Models
 
         /// <summary>
         /// Column indexes default to -1, meaning no column chosen, so an omitted field never
-        /// selects column 0 by accident.
+        /// selects column 0 by accident. The serializer skips initializers, so SetDefaults sets
+        /// these defaults again before the JSON members are read.
         /// </summary>
         [DataMember(Name = "numberColumn")]
         public int NumberColumn { get; set; } = -1;
@@ -45,8 +46,8 @@ namespace MIDP.SheetManager.Models
         public int DisciplineColumn { get; set; } = -1;
 
         /// <summary>
-        /// These three flags default to true when the page leaves them out, because the initializer
-        /// value survives if the JSON lacks the member.
+        /// These three flags default to true when the page leaves them out, because SetDefaults
+        /// sets them before the JSON members are read.
         /// </summary>
         [DataMember(Name = "skipExisting")]
         public bool SkipExisting { get; set; } = true;
@@ -56,6 +57,13 @@ namespace MIDP.SheetManager.Models
 
         [DataMember(Name = "createParameter")]
         public bool CreateParameter { get; set; } = true;
+
+        [OnDeserializing]
+        private void SetDefaults(StreamingContext context)
+        {
+            NumberColumn = NameColumn = DisciplineColumn = -1;
+            SkipExisting = WriteParams = CreateParameter = true;
+        }
     }
 
     /// <summary>

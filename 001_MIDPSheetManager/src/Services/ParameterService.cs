@@ -350,8 +350,11 @@ namespace MIDP.SheetManager.Services
             var builder = new StringBuilder();
             builder.AppendLine("# This is a Revit shared parameter file.");
             builder.AppendLine("# Do not edit manually.");
-            builder.AppendLine();
-            builder.AppendLine("*" + SharedParameterGroupName);
+            builder.AppendLine("*META\tVERSION\tMINVERSION");
+            builder.AppendLine("META\t2\t1");
+            builder.AppendLine("*GROUP\tID\tNAME");
+            builder.AppendLine("GROUP\t1\t" + SharedParameterGroupName);
+            builder.AppendLine("*PARAM\tGUID\tNAME\tDATATYPE\tDATACATEGORY\tGROUP\tVISIBLE\tDESCRIPTION\tUSERMODIFIABLE\tHIDEFROMPROPERTIES");
             File.WriteAllText(path, builder.ToString(), Encoding.ASCII);
         }
 

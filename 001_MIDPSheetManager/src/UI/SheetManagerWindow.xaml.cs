@@ -937,6 +937,9 @@ namespace MIDP.SheetManager.UI
                     _core.WebMessageReceived -= OnWebMessageReceived;
                     _core.NewWindowRequested -= OnNewWindowRequested;
                 }
+
+                // Disposing the control ends its browser processes with the window.
+                WebView.Dispose();
             }
             catch
             {
