@@ -53,13 +53,20 @@ namespace LinkedElementSelector
                 // A file holding JSON null yields null, which is mapped to an empty list.
                 return Deserialize<List<Preset>>(PresetFile) ?? new List<Preset>();
             }
-            catch { return new List<Preset>(); }
+            catch
+            {
+                // An unreadable file is kept as presets.json.bak, so the next save does not lose it.
+                try { File.Copy(PresetFile, PresetFile + ".bak", true); } catch { }
+                return new List<Preset>();
+            }
         }
 
-        public static void SavePresets(List<Preset> presets)
+        /// <summary>
+        /// False when the file could not be written.
+        /// </summary>
+        public static bool SavePresets(List<Preset> presets)
         {
-            // Save errors are swallowed, so a failed write leaves no sign to the caller.
-            try { Serialize(PresetFile, presets); } catch { }
+            try { Serialize(PresetFile, presets); return true; } catch { return false; }
         }
 
         public static PluginSettings LoadSettings()

@@ -201,7 +201,7 @@ internal static class RevitOps
         IList<Reference> references;
         try
         {
-            references = uiDoc.Selection.PickObjects(ObjectType.Element, "Click one or more elements in the current model or a linked model. Click Finish when done; Esc cancels.");
+            references = uiDoc.Selection.PickObjects(ObjectType.LinkedElement, "Click one or more elements in the current model or a linked model. Click Finish when done; Esc cancels.");
         }
         catch (Autodesk.Revit.Exceptions.OperationCanceledException)
         {

@@ -433,10 +433,10 @@ namespace LinkedElementSelector
             }
             _presets.RemoveAll(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
             _presets.Add(CurrentFilter(name));
-            PresetStore.SavePresets(_presets);
+            bool saved = PresetStore.SavePresets(_presets);
             FillPresetNames();
             PresetNames.Text = name;
-            SetStatus("Preset \"" + name + "\" saved.", false);
+            SetStatus(saved ? "Preset \"" + name + "\" saved." : "Preset \"" + name + "\" could not be saved.", !saved);
         }
 
         private void ApplyPreset()
@@ -461,10 +461,10 @@ namespace LinkedElementSelector
                 return;
             }
             _presets.Remove(preset);
-            PresetStore.SavePresets(_presets);
+            bool saved = PresetStore.SavePresets(_presets);
             FillPresetNames();
             PresetNames.Text = "";
-            SetStatus("Preset \"" + preset.Name + "\" deleted.", false);
+            SetStatus(saved ? "Preset \"" + preset.Name + "\" deleted." : "Preset \"" + preset.Name + "\" could not be deleted from the file.", !saved);
         }
 
         private void SaveSettings()

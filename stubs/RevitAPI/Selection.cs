@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
     {
         public Reference(Element element) : this(element.Id, ElementId.InvalidElementId) { }
 
-        private Reference(ElementId elementId, ElementId linkedElementId)
+        internal Reference(ElementId elementId, ElementId linkedElementId)
         {
             ElementId = elementId;
             LinkedElementId = linkedElementId;
@@ -66,15 +66,25 @@ namespace Autodesk.Revit.UI.Selection
         public Reference PickObject(ObjectType objectType, string statusPrompt)
         {
             if (_queuedPicks.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
-            return _queuedPicks.Dequeue();
+            return Picked(_queuedPicks.Dequeue(), objectType);
         }
 
         public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt)
         {
             if (_queuedPicks.Count == 0) throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
-            var picked = _queuedPicks.ToList();
+            var picked = _queuedPicks.Select(reference => Picked(reference, objectType)).ToList();
             _queuedPicks.Clear();
             return picked;
+        }
+
+        /// <summary>
+        /// An element pick stops at the link instance of a click inside a link; a linked-element
+        /// pick reaches the element in the link.
+        /// </summary>
+        private static Reference Picked(Reference clicked, ObjectType objectType)
+        {
+            if (objectType == ObjectType.LinkedElement || clicked.LinkedElementId == ElementId.InvalidElementId) return clicked;
+            return new Reference(clicked.ElementId, ElementId.InvalidElementId);
         }
     }
 }
