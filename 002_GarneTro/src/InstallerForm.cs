@@ -296,12 +296,17 @@ namespace GarneTro
                     return;
                 }
 
-                // Choosing No continues the install without the runtime.
+                // Choosing No continues the install without the runtime; the warning opens the
+                // install's log.
+                _txtLog.Clear();
                 Log("Warning: WebView2 is missing. Tag List will ask for it when started.");
+            }
+            else
+            {
+                _txtLog.Clear();
             }
 
             SetBusy(true);
-            _txtLog.Clear();
             Log("Installing Zalvefen...");
             try
             {
