@@ -436,7 +436,7 @@ namespace LinkedElementSelector
             bool saved = PresetStore.SavePresets(_presets);
             FillPresetNames();
             PresetNames.Text = name;
-            SetStatus(saved ? "Preset \"" + name + "\" saved." : "Preset \"" + name + "\" could not be saved.", !saved);
+            SetStatus("Preset \"" + name + (saved ? "\" saved." : "\" could not be saved."), !saved);
         }
 
         private void ApplyPreset()
@@ -464,7 +464,7 @@ namespace LinkedElementSelector
             bool saved = PresetStore.SavePresets(_presets);
             FillPresetNames();
             PresetNames.Text = "";
-            SetStatus(saved ? "Preset \"" + preset.Name + "\" deleted." : "Preset \"" + preset.Name + "\" could not be deleted from the file.", !saved);
+            SetStatus("Preset \"" + preset.Name + (saved ? "\" deleted." : "\" could not be deleted from the file."), !saved);
         }
 
         private void SaveSettings()
