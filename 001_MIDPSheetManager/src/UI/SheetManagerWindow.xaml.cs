@@ -18,7 +18,7 @@ namespace MIDP.SheetManager.UI
     /// this window hosts the front-end, shows a fallback panel when it cannot start,
     /// and bridges messages to the Revit API thread through the Revit task dispatcher.
     /// </summary>
-    public partial class SheetManagerWindow : System.Windows.Window
+    public partial class SheetManagerWindow : Window
     {
         // Win32 message and hit-test constants.
         private const int WmNcLButtonDown = 0xA1;
@@ -33,8 +33,8 @@ namespace MIDP.SheetManager.UI
         private readonly System.Collections.Generic.Dictionary<string, WorksheetTable> _worksheetCache =
             new System.Collections.Generic.Dictionary<string, WorksheetTable>(
                 System.StringComparer.OrdinalIgnoreCase);
-        private Microsoft.Web.WebView2.Core.CoreWebView2? _core;
-        private System.Windows.Interop.HwndSource? _hwndSource;
+        private CoreWebView2? _core;
+        private HwndSource? _hwndSource;
         private WorkbookInfo? _workbookInfo;
         private string? _workbookPath;
         private bool _webViewInitialized;
@@ -55,7 +55,7 @@ namespace MIDP.SheetManager.UI
             // window and minimizes with it.
             if (_ownerHandle != System.IntPtr.Zero)
             {
-                var helper = new System.Windows.Interop.WindowInteropHelper(this);
+                var helper = new WindowInteropHelper(this);
                 helper.Owner = _ownerHandle;
             }
 
@@ -70,8 +70,8 @@ namespace MIDP.SheetManager.UI
             LoadWindowIcon();
             try
             {
-                var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                _hwndSource = System.Windows.Interop.HwndSource.FromHwnd(handle);
+                var handle = new WindowInteropHelper(this).Handle;
+                _hwndSource = HwndSource.FromHwnd(handle);
                 if (_hwndSource is not null)
                 {
                     _hwndSource.AddHook(WindowMessageHook);
@@ -98,11 +98,11 @@ namespace MIDP.SheetManager.UI
                     return;
                 }
 
-                var icon = new System.Windows.Media.Imaging.BitmapImage();
+                var icon = new BitmapImage();
                 icon.BeginInit();
                 // OnLoad reads the whole file during EndInit. After that the file is not held
                 // open, and Freeze makes the image read-only.
-                icon.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                icon.CacheOption = BitmapCacheOption.OnLoad;
                 icon.UriSource = new System.Uri(path, System.UriKind.Absolute);
                 icon.EndInit();
                 icon.Freeze();
@@ -114,7 +114,7 @@ namespace MIDP.SheetManager.UI
             }
         }
 
-        private async void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
+        private async void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Loaded can fire more than once. The flag makes initialisation happen only once.
             if (_webViewInitialized)
@@ -137,7 +137,7 @@ namespace MIDP.SheetManager.UI
 
                 // Browser data lives in a fixed folder under the user's local application data.
                 // This gives the WebView a writable location of its own.
-                var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment
+                var environment = await CoreWebView2Environment
                     .CreateAsync(null, userDataFolder, null);
                 await WebView.EnsureCoreWebView2Async(environment);
 
@@ -155,13 +155,13 @@ namespace MIDP.SheetManager.UI
                 WebView.NavigationStarting += OnNavigationStarting;
                 WebView.NavigationCompleted += OnNavigationCompleted;
 
-                WebView.Visibility = System.Windows.Visibility.Visible;
-                FallbackPanel.Visibility = System.Windows.Visibility.Collapsed;
+                WebView.Visibility = Visibility.Visible;
+                FallbackPanel.Visibility = Visibility.Collapsed;
 
                 WebView.NavigateToString(LoadHtml());
                 AppLogger.Info("WebView2 initialised.");
             }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ex)
+            catch (WebView2RuntimeNotFoundException ex)
             {
                 if (!_isClosed)
                 {
@@ -211,7 +211,7 @@ namespace MIDP.SheetManager.UI
 
         private void OnNavigationStarting(
             object sender,
-            Microsoft.Web.WebView2.Core.CoreWebView2NavigationStartingEventArgs e)
+            CoreWebView2NavigationStartingEventArgs e)
         {
             // Only the embedded HTML document is loaded into this WebView. Anything
             // else (for example a link triggered by a bug) is cancelled.
@@ -226,7 +226,7 @@ namespace MIDP.SheetManager.UI
 
         private void OnNavigationCompleted(
             object sender,
-            Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
+            CoreWebView2NavigationCompletedEventArgs e)
         {
             SendWindowState();
             if (!e.IsSuccess)
@@ -237,7 +237,7 @@ namespace MIDP.SheetManager.UI
 
         private void OnNewWindowRequested(
             object sender,
-            Microsoft.Web.WebView2.Core.CoreWebView2NewWindowRequestedEventArgs e)
+            CoreWebView2NewWindowRequestedEventArgs e)
         {
             // Marking the request handled, with no new window set, stops any popup from opening.
             e.Handled = true;
@@ -247,7 +247,7 @@ namespace MIDP.SheetManager.UI
 
         private void OnWebMessageReceived(
             object sender,
-            Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
+            CoreWebView2WebMessageReceivedEventArgs e)
         {
             if (_isClosed)
             {
@@ -278,7 +278,7 @@ namespace MIDP.SheetManager.UI
                     StartWindowDrag();
                     return;
                 case "windowMinimize":
-                    WindowState = System.Windows.WindowState.Minimized;
+                    WindowState = WindowState.Minimized;
                     return;
                 case "windowMaximize":
                     ToggleMaximize();
@@ -320,7 +320,7 @@ namespace MIDP.SheetManager.UI
         }
 
         private static string ReadMessageJson(
-            Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
+            CoreWebView2WebMessageReceivedEventArgs e)
         {
             // The message arrives as JSON. It is unwrapped before deserialisation, so a request
             // posted as a string is read as well as one posted as an object.
@@ -340,7 +340,7 @@ namespace MIDP.SheetManager.UI
 
         private void HandleBrowseWorkbook(BridgeRequest request)
         {
-            var dialog = new Microsoft.Win32.OpenFileDialog
+            var dialog = new OpenFileDialog
             {
                 Title = "Select MIDP workbook",
                 Filter = "Excel workbook (*.xlsx;*.xlsm)|*.xlsx;*.xlsm|"
@@ -766,15 +766,15 @@ namespace MIDP.SheetManager.UI
             // This tells the front end whether the window is maximized, so it can draw its own
             // maximize or restore button. It is sent after navigation, on state changes and after
             // "ready".
-            var state = new WindowStateMessage { Maximized = WindowState == System.Windows.WindowState.Maximized };
+            var state = new WindowStateMessage { Maximized = WindowState == WindowState.Maximized };
             PostJson(Json.Serialize(state));
         }
 
         private void ToggleMaximize()
         {
-            WindowState = WindowState == System.Windows.WindowState.Maximized
-                ? System.Windows.WindowState.Normal
-                : System.Windows.WindowState.Maximized;
+            WindowState = WindowState == WindowState.Maximized
+                ? WindowState.Normal
+                : WindowState.Maximized;
         }
 
         private System.IntPtr WindowMessageHook(
@@ -794,14 +794,14 @@ namespace MIDP.SheetManager.UI
 
         private static void ApplyWorkAreaBounds(System.IntPtr hwnd, System.IntPtr lParam)
         {
-            var info = (MINMAXINFO)System.Runtime.InteropServices.Marshal.PtrToStructure(
+            var info = (MINMAXINFO)Marshal.PtrToStructure(
                 lParam,
                 typeof(MINMAXINFO))!;
             var monitor = MonitorFromWindow(hwnd, MonitorDefaultToNearest);
             if (monitor != System.IntPtr.Zero)
             {
                 var monitorInfo = new MONITORINFO();
-                monitorInfo.cbSize = System.Runtime.InteropServices.Marshal.SizeOf(
+                monitorInfo.cbSize = Marshal.SizeOf(
                     typeof(MONITORINFO));
                 if (GetMonitorInfo(monitor, ref monitorInfo))
                 {
@@ -823,14 +823,14 @@ namespace MIDP.SheetManager.UI
             }
             // The edited struct is written back into the buffer Windows passed in. Without this
             // step the bounds changes would be lost.
-            System.Runtime.InteropServices.Marshal.StructureToPtr(info, lParam, true);
+            Marshal.StructureToPtr(info, lParam, true);
         }
 
         private void StartWindowDrag()
         {
             try
             {
-                var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                var handle = new WindowInteropHelper(this).Handle;
                 if (handle == System.IntPtr.Zero) return;
                 // Mouse capture is released first, then a non-client left-button-down on the
                 // caption is sent. Windows then runs its own move loop, which is how the
@@ -844,34 +844,34 @@ namespace MIDP.SheetManager.UI
             }
         }
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
         private static extern System.IntPtr SendMessage(
             System.IntPtr hWnd,
             int msg,
             System.IntPtr wParam,
             System.IntPtr lParam);
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern bool ReleaseCapture();
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         private static extern System.IntPtr MonitorFromWindow(
             System.IntPtr hwnd,
             int flags);
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [DllImport("user32.dll", CharSet = CharSet.Auto)]
         private static extern bool GetMonitorInfo(
             System.IntPtr monitor,
             ref MONITORINFO monitorInfo);
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct POINT
         {
             public int X;
             public int Y;
         }
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct RECT
         {
             public int Left;
@@ -880,7 +880,7 @@ namespace MIDP.SheetManager.UI
             public int Bottom;
         }
 
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential)]
         private struct MINMAXINFO
         {
             public POINT ptReserved;
@@ -890,9 +890,9 @@ namespace MIDP.SheetManager.UI
             public POINT ptMaxTrackSize;
         }
 
-        [System.Runtime.InteropServices.StructLayout(
-            System.Runtime.InteropServices.LayoutKind.Sequential,
-            CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [StructLayout(
+            LayoutKind.Sequential,
+            CharSet = CharSet.Auto)]
         private struct MONITORINFO
         {
             public int cbSize;
@@ -959,14 +959,14 @@ namespace MIDP.SheetManager.UI
 
         private void ShowFallback(string message, System.Exception exception)
         {
-            WebView.Visibility = System.Windows.Visibility.Collapsed;
-            FallbackPanel.Visibility = System.Windows.Visibility.Visible;
+            WebView.Visibility = Visibility.Collapsed;
+            FallbackPanel.Visibility = Visibility.Visible;
             FallbackMessage.Text = message;
             FallbackLogPath.Text = "Log: " + AppLogger.LogFilePath;
             AppLogger.Error(message, exception);
         }
 
-        private void OnRuntimeButtonClick(object sender, System.Windows.RoutedEventArgs e)
+        private void OnRuntimeButtonClick(object sender, RoutedEventArgs e)
         {
             try
             {
