@@ -19,8 +19,8 @@ namespace MaterialTagList
             ref string message,
             ElementSet elements)
         {
-            var document = commandData?.Application?.ActiveUIDocument;
-            if (document == null)
+            var uiDocument = commandData?.Application?.ActiveUIDocument;
+            if (uiDocument == null)
             {
                 TaskDialog.Show("Material Tag List", "Open a Revit project before running this command.");
                 return Result.Cancelled;
@@ -33,7 +33,7 @@ namespace MaterialTagList
                 {
                     // A window for the same project is brought forward instead of opening a second
                     // one.
-                    if (SameDocument(_openDialog.Document, document.Document))
+                    if (SameDocument(_openDialog.Document, uiDocument.Document))
                     {
                         _openDialog.RestoreAndActivate();
                         return Result.Succeeded;
@@ -46,7 +46,7 @@ namespace MaterialTagList
                 }
 
                 var html = ViewHtml.Load();
-                var dialog = new WebDialog(document.Document, html);
+                var dialog = new WebDialog(uiDocument.Document, html);
                 _openDialog = dialog;
 
                 // Only clears the field when the closing window is still the tracked one, so a

@@ -112,17 +112,17 @@ namespace MaterialTagList
             // second entry.
             foreach (var common in CommonTagCategories)
             {
-                var broadId = (int)common;
+                var categoryId = (int)common;
                 var category = GetCategory(document, common);
                 if (category == null)
                     continue;
 
                 HashSet<string> used;
-                usageByCategory.TryGetValue(broadId, out used);
+                usageByCategory.TryGetValue(categoryId, out used);
 
-                byId[broadId] = new TagTypeInfo
+                byId[categoryId] = new TagTypeInfo
                 {
-                    Id = broadId,
+                    Id = categoryId,
                     Name = category.Name,
                     Count = used != null ? used.Count : 0
                 };

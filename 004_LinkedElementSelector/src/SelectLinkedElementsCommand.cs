@@ -67,12 +67,12 @@ namespace LinkedElementSelector
 
             // Fit the form inside the working area less a 40 px margin, never below MinimumSize.
             // For example, a 1920x1040 area and a 2000x900 form give 1880x900.
-            int width = Math.Max(form.MinimumSize.Width, area.Width - 40);
-            int height = Math.Max(form.MinimumSize.Height, area.Height - 40);
-            int availableWidth = Math.Min(form.Width, width);
-            int availableHeight = Math.Min(form.Height, height);
-            if (availableWidth != form.Width || availableHeight != form.Height)
-                form.Size = new System.Drawing.Size(availableWidth, availableHeight);
+            int availableWidth = Math.Max(form.MinimumSize.Width, area.Width - 40);
+            int availableHeight = Math.Max(form.MinimumSize.Height, area.Height - 40);
+            int width = Math.Min(form.Width, availableWidth);
+            int height = Math.Min(form.Height, availableHeight);
+            if (width != form.Width || height != form.Height)
+                form.Size = new System.Drawing.Size(width, height);
 
             // Without Manual, Windows Forms ignores the Location set below.
             form.StartPosition = FormStartPosition.Manual;

@@ -331,9 +331,9 @@ namespace MIDP.SheetManager.UI
         {
             RunInRevit(request, application =>
             {
-                var snapshot = RevitSheetService.GetInitPayload(
+                var payload = RevitSheetService.GetInitPayload(
                     GetActiveDocument(application));
-                Respond(request.RequestId, snapshot);
+                Respond(request.RequestId, payload);
                 SendWindowState();
             });
         }
@@ -541,13 +541,13 @@ namespace MIDP.SheetManager.UI
 
         private static Autodesk.Revit.DB.Document GetActiveDocument(UIApplication? application)
         {
-            var document = application?.ActiveUIDocument;
-            if (document is null || document.Document is null)
+            var uiDocument = application?.ActiveUIDocument;
+            if (uiDocument is null || uiDocument.Document is null)
             {
                 throw new System.InvalidOperationException(
                     "Open a Revit project before using MIDP Sheet Manager.");
             }
-            return document.Document;
+            return uiDocument.Document;
         }
 
         private static ImportOptions BuildOptions(BridgeRequest request)
