@@ -23,14 +23,13 @@ namespace LinkedElementSelector
         private static string SettingsFile { get { return Path.Combine(Folder, "settings.json"); } }
 
         /// <summary>
-        /// Null options mean default JsonSerializer settings, so names must match the properties
-        /// exactly.
+        /// Default JsonSerializer settings, so names must match the properties exactly.
         /// </summary>
         private static T Deserialize<T>(string path)
         {
             using (FileStream stream = File.OpenRead(path))
             {
-                return JsonSerializer.Deserialize<T>(stream, (JsonSerializerOptions)null);
+                return JsonSerializer.Deserialize<T>(stream);
             }
         }
 
@@ -41,7 +40,7 @@ namespace LinkedElementSelector
             // File.Create truncates, so an existing file is fully replaced.
             using (FileStream stream = File.Create(path))
             {
-                JsonSerializer.Serialize<T>(stream, value, (JsonSerializerOptions)null);
+                JsonSerializer.Serialize(stream, value);
             }
         }
 

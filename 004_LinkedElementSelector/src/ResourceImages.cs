@@ -74,10 +74,12 @@ namespace LinkedElementSelector
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
                 {
                     if (stream == null) return null;
-                    Image image = Image.FromStream(stream);
                     // Copying into a new Bitmap detaches it from the stream, which GDI+ otherwise
                     // needs kept open for the image's lifetime.
-                    try { return new Bitmap(image); } finally { if (image != null) image.Dispose(); }
+                    using (Image image = Image.FromStream(stream))
+                    {
+                        return new Bitmap(image);
+                    }
                 }
             }
             catch { return null; }

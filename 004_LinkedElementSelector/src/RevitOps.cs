@@ -82,7 +82,7 @@ internal static class RevitOps
         UIDocument uiDoc = ActiveUiDoc(app);
         if (source.IsCurrentFile)
             return new SourceContext(uiDoc.Document, null);
-            Element element = uiDoc.Document.GetElement(source.Id);
+        Element element = uiDoc.Document.GetElement(source.Id);
         if (element is not RevitLinkInstance link)
             throw new InvalidOperationException("The selected Revit link no longer exists. Click Refresh.");
         Document document = link.GetLinkDocument() ?? throw new InvalidOperationException("The selected Revit link is not loaded. Reload it in Manage Links, then click Refresh.");
